@@ -284,6 +284,7 @@ namespace DRAVALIN.Control
                 HandleOnShowMessage("Inspector re-initial OK.");
             else
                 HandleOnShowMessage("Inspector re-initial error.");
+            if (null != m_DelegateOnDeviceSelected) m_DelegateOnDeviceSelected();
         }
 
         /// <summary>
