@@ -145,10 +145,10 @@ namespace DRAVALIN.Control
                 // Capture stops before the callbacks are detached and the grabber is disposed.
                 // That way no acquisition arrives while teardown is under way.
                 m_FrameGrabber.StopCapture();
+                m_FrameGrabber.OnAcquisition = null;//Remove callback
+                m_FrameGrabber.OnDeviceSelected = null;
+                m_FrameGrabber.Dispose();
             }
-            m_FrameGrabber.OnAcquisition = null;//Remove callback
-            m_FrameGrabber.OnDeviceSelected = null;
-            m_FrameGrabber.Dispose();
             // The thread manager is released after the grabber, so the acquisition callback no
             // longer feeds buffers into it.
             if (null != m_ThreadManager)
@@ -277,10 +277,10 @@ namespace DRAVALIN.Control
         private void HandleOnDeviceSelected()
         {
             // After a device is selected, its width, height, bit depth and row pitch may differ.
-            // Initialize reads them from the grabber again, here with a queue of 5 and 2 worker
-            // threads. The result is reported through the message callback, so it is silent when
+            // Initialize reads them from the grabber again, with the queue size and thread count
+            // last given. The result is reported through the message callback, so it is silent when
             // none is set.
-            if(Initialize(5,2)) 
+            if(Initialize(m_QueueSize, m_ThreadCount)) 
                 HandleOnShowMessage("Inspector re-initial OK.");
             else
                 HandleOnShowMessage("Inspector re-initial error.");

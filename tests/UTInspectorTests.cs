@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows.Forms;
 using DRAVALIN.CommonUtility;
@@ -68,6 +69,8 @@ public class UTInspectorTests
         aManager.AddDevice(MakeGrabber());
         Assert.Same(aFirst, new UTInspector(ref aManager).FrameGrabber);
         Assert.Throws<ArgumentNullException>(() => new UTInspector((UTFrameGrabber)null));
+        // What the finalizer disposes once a constructor has thrown
+        ((UTInspector)FormatterServices.GetUninitializedObject(typeof(UTInspector))).Dispose();
     }
 
     [Theory, InlineData(false), InlineData(true)]
