@@ -56,20 +56,15 @@ namespace DRAVALIN.Control
         public UTInspector(ref UTDeviceManager aManager)
         {
             m_FrameGrabber = null;
-            UTBaseDevice aDevice = null;
             if (null == aManager)
                 throw new ArgumentNullException("DeviceManager is not be null");
             // The first device that is a UTFrameGrabber is used and any later ones are ignored. If
             // the manager holds none, the constructor throws.
             for (int i = 0; i < aManager.DeviceCount; i++)
             {
-                aDevice = aManager.GetDevice(i);
-                if (null != aDevice && aDevice is UTFrameGrabber)
-                {
-                    m_FrameGrabber = aDevice as UTFrameGrabber;
-                    if (null != m_FrameGrabber)
-                        break;
-                }
+                m_FrameGrabber = aManager.GetDevice(i) as UTFrameGrabber;
+                if (null != m_FrameGrabber)
+                    break;
             }
             if (null == m_FrameGrabber)
                 throw new ArgumentNullException("FrameGrabber is not be null");
