@@ -321,7 +321,7 @@ namespace DRAVALIN.Control
                 bool? aTagBool = aTag as bool?;
                 if (aTagBool.HasValue)
                 {
-                    if (aTagBool.Value && aTagBool.HasValue)
+                    if (aTagBool.Value)
                         aRet = aFrame.FillBufferFromHBITMAP(aRawData, aDataSize);
                     else
                         aRet = aFrame.FillBuffer(aRawData, aDataSize);
